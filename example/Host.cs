@@ -44,10 +44,17 @@ namespace Example
             return host;
         }
 
+        /// <summary>When set, frames keep to real time (the example); else they run at once (tests).</summary>
+        public bool Paced;
+
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++)
+            {
                 Engine.Frame(FrameTime);
+                if (Paced)
+                    System.Threading.Thread.Sleep((int)(FrameTime * 1000));
+            }
         }
 
         /// <summary>Unloads the plug-in, as quitting the game does.</summary>

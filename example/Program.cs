@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -30,6 +29,7 @@ namespace Example
                 }
             }
             Host host = Host.Start(Path.GetFullPath(dir), server, port, vanilla);
+            host.Paced = true;
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
             {
@@ -39,7 +39,6 @@ namespace Example
                 lines.CompleteAdding();
             }) { IsBackground = true };
             reader.Start();
-            var clock = Stopwatch.StartNew();
             // The game loop: about 20 frames a second, one command between two frames.
             while (true)
             {
@@ -50,11 +49,7 @@ namespace Example
                 }
                 else if (lines.IsCompleted)
                     break;
-                long next = (long)((clock.Elapsed.TotalSeconds + Host.FrameTime) * 1000);
                 host.Frames(1);
-                int sleep = (int)(next - clock.ElapsedMilliseconds);
-                if (sleep > 0)
-                    Thread.Sleep(sleep);
             }
             host.Stop();
             return 0;

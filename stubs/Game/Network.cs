@@ -107,7 +107,7 @@ public class ZRpc
         (object)package.ReadPackage();
 
     /// <summary>Runs every call that has fully arrived, in the order sent.</summary>
-    internal void Update()
+    public void Update()
     {
         try
         {
