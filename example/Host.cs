@@ -161,6 +161,9 @@ namespace Example
             Vector3 point = Spot(Biome(words.Length > 1 ? words[1] : ""));
             var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
             GameObject target = Object.Instantiate(prefab, point, Quaternion.identity);
+            // A piece the Hammer builds stands here as the player's own; any other is natural.
+            if (Table("Hammer").m_pieces.Contains(prefab))
+                target.GetComponent<Piece>().SetCreator(1L);
             var hit = new HitData { m_point = point };
             for (int swing = 0; target && swing < 100; swing++)
             {
