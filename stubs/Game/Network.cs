@@ -30,7 +30,6 @@ public class ZPackage
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
 
     public void Write(ZPackage package)
     {
@@ -43,13 +42,11 @@ public class ZPackage
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public float ReadSingle() => m_reader.ReadSingle();
-    public long ReadLong() => m_reader.ReadInt64();
     public ZPackage ReadPackage() => new(m_reader.ReadBytes(m_reader.ReadInt32()));
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int position) => m_stream.Position = position;
 }
 
 /// <summary>Remote calls over one connection: each is a frame of the name's hash and its arguments.</summary>
@@ -174,7 +171,6 @@ public class ZNet : MonoBehaviour
 
     public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
     public bool IsServer() => m_isServer;
-    public List<ZNetPeer> GetPeers() => m_peers;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
