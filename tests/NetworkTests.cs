@@ -36,6 +36,8 @@ namespace Tests
                 for (int frame = 0; frame < seconds / Example.Host.FrameTime; frame++)
                 {
                     game.Host.Frames(1);
+                    // Gives the loopback time to carry what the last frame sent.
+                    System.Threading.Thread.Sleep(2);
                     Rpc.Update();
                 }
             }
