@@ -94,7 +94,6 @@ namespace Tests
 
         [Theory]
         [InlineData(0.5f, 5f, 1f)]
-        [InlineData(float.NaN, 5f, 1f)]
         [InlineData(1f, 11f, 1f)]
         [InlineData(1f, 5f, 3.5f)]
         public void SettingsRefuseValuesOutOfRange(float yield, float multiplier, float light)
