@@ -400,7 +400,7 @@ namespace MistlandsControl
             foreach (ParticleSystemForceField field in
                 ball.GetComponentsInChildren<ParticleSystemForceField>(true))
             {
-                if (!natives.ContainsKey(field)) Remember(field);
+                Remember(field);
                 balls[field] = level;
                 Set(field, level);
             }

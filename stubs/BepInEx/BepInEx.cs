@@ -37,7 +37,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
-            Directory.CreateDirectory(Paths.ConfigPath);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
             Logger = new ManualLogSource(info.Name);
         }

@@ -123,7 +123,6 @@ public class Demister : MonoBehaviour
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public Player m_character;
     public virtual void Setup(Player character) => m_character = character;
     public virtual void UpdateStatusEffect(float dt) { }

@@ -41,7 +41,6 @@ public class Player : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public List<Piece> GetBuildPieces() => m_availablePieces;
-    public ItemDrop.ItemData GetUtilityItem() => m_utilityItem;
 
     /// <summary>Equips a utility item: the previous one's effect stops, and the new one's starts.</summary>
     public bool EquipItem(ItemDrop.ItemData item)

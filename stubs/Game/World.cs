@@ -162,7 +162,7 @@ public static class World
         // The Wisplight: a utility item whose equip effect keeps a mist ball beside the player.
         GameObject ball = Prefab("demister_ball");
         Demister(ball, 6f);
-        var effect = new SE_Demister { name = "Demister", m_name = "$item_demister", m_ballPrefab = ball };
+        var effect = new SE_Demister { name = "Demister", m_ballPrefab = ball };
         ItemDrop wisplight = Item("Demister", "Wisplight", ItemDrop.SharedData.ItemType.Utility);
         wisplight.m_itemData.m_shared.m_equipStatusEffect = effect;
         CraftingStation galdr = Prefab("piece_magetable").AddComponent<CraftingStation>();
