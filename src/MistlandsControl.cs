@@ -429,6 +429,7 @@ namespace MistlandsControl
         private string materialsRecipe;
         private bool available;
         private readonly List<PieceTable> tables = new List<PieceTable>();
+        private readonly List<ZNetScene> scenes = new List<ZNetScene>();
         private readonly HashSet<WispTowerRadius> radii =
             new HashSet<WispTowerRadius>();
         private readonly HashSet<WispTowerLighting> lights =
@@ -587,6 +588,7 @@ namespace MistlandsControl
                 bool added = !table.m_pieces.Contains(prefab);
                 if (added) table.m_pieces.Add(prefab);
                 if (!tables.Contains(table)) tables.Add(table);
+                if (!scenes.Contains(scene)) scenes.Add(scene);
                 if (!scene.m_prefabs.Contains(prefab))
                     scene.m_prefabs.Add(prefab);
                 if (!before)
@@ -794,8 +796,8 @@ namespace MistlandsControl
 
         /// <summary>
         /// Puts radii and lights back to their native values before removing the components, takes
-        /// the prefab out of every table it was added to, and clears Instance only if this object
-        /// is still the registered one.
+        /// the prefab out of every table and scene it was added to, and clears Instance only if this
+        /// object is still the registered one.
         /// </summary>
         public void Dispose()
         {
@@ -815,6 +817,18 @@ namespace MistlandsControl
             lights.Clear();
             foreach (PieceTable table in tables)
                 if (table) table.m_pieces.Remove(prefab);
+            foreach (ZNetScene scene in scenes)
+            {
+                if (!scene || !prefab) continue;
+                scene.m_prefabs.Remove(prefab);
+                Dictionary<int, GameObject> hashes =
+                    (Dictionary<int, GameObject>)SceneHashes.GetValue(scene);
+                int hash = PrefabName.GetStableHashCode();
+                GameObject existing;
+                if (hashes.TryGetValue(hash, out existing) &&
+                    ReferenceEquals(existing, prefab))
+                    hashes.Remove(hash);
+            }
             if (root) UnityEngine.Object.Destroy(root);
             if (ReferenceEquals(Instance, this)) Instance = null;
         }

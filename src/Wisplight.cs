@@ -33,6 +33,7 @@ namespace MistlandsControl
         private readonly string[] loaded = new string[2];
         private readonly Sprite[] icons = new Sprite[2];
         private readonly List<ObjectDB> databases = new List<ObjectDB>();
+        private readonly List<ZNetScene> scenes = new List<ZNetScene>();
         private float nextPoll;
 
         internal WisplightItems(string configPath)
@@ -170,8 +171,11 @@ namespace MistlandsControl
                         Icons(i, native.m_itemData.m_shared.m_icons);
                     Add(ItemHashes, db, db.m_items, prefab);
                     if (scene)
+                    {
+                        if (!scenes.Contains(scene)) scenes.Add(scene);
                         Add(before ? null : SceneHashes, scene, scene.m_prefabs,
                             prefab);
+                    }
                     Recipe recipe = db.m_recipes.Find(
                         r => r && r.name == "Recipe_" + PrefabNames[i]);
                     if (!recipe)
@@ -289,6 +293,22 @@ namespace MistlandsControl
             table[hash] = prefab;
         }
 
+        /// <summary>
+        /// Takes the prefab out of a list and out of the name-hash lookup where it holds its hash.
+        /// </summary>
+        private static void Remove(FieldInfo hashes, object owner,
+            List<GameObject> list, GameObject prefab)
+        {
+            list.Remove(prefab);
+            Dictionary<int, GameObject> table =
+                (Dictionary<int, GameObject>)hashes.GetValue(owner);
+            int hash = prefab.name.GetStableHashCode();
+            GameObject existing;
+            if (table.TryGetValue(hash, out existing) &&
+                ReferenceEquals(existing, prefab))
+                table.Remove(hash);
+        }
+
         internal static void ValidateApi()
         {
             if (ItemHashes == null || ItemHashes.FieldType !=
@@ -311,8 +331,8 @@ namespace MistlandsControl
         }
 
         /// <summary>
-        /// Takes the items and their recipes out of every database they were added to and removes
-        /// the prefabs; clears Instance only if this object is still the registered one.
+        /// Takes the items and their recipes out of every database and scene they were added to and
+        /// removes the prefabs; clears Instance only if this object is still the registered one.
         /// </summary>
         public void Dispose()
         {
@@ -322,9 +342,14 @@ namespace MistlandsControl
                 db.m_recipes.RemoveAll(r => r && Array.Exists(
                     PrefabNames, name => r.name == "Recipe_" + name));
                 foreach (GameObject prefab in prefabs)
-                    if (prefab) db.m_items.Remove(prefab);
+                    if (prefab) Remove(ItemHashes, db, db.m_items, prefab);
             }
             databases.Clear();
+            foreach (ZNetScene scene in scenes)
+                foreach (GameObject prefab in prefabs)
+                    if (scene && prefab)
+                        Remove(SceneHashes, scene, scene.m_prefabs, prefab);
+            scenes.Clear();
             if (root) UnityEngine.Object.Destroy(root);
             if (ReferenceEquals(Instance, this)) Instance = null;
         }
