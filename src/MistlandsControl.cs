@@ -818,17 +818,9 @@ namespace MistlandsControl
             foreach (PieceTable table in tables)
                 if (table) table.m_pieces.Remove(prefab);
             foreach (ZNetScene scene in scenes)
-            {
-                if (!scene || !prefab) continue;
-                scene.m_prefabs.Remove(prefab);
-                Dictionary<int, GameObject> hashes =
-                    (Dictionary<int, GameObject>)SceneHashes.GetValue(scene);
-                int hash = PrefabName.GetStableHashCode();
-                GameObject existing;
-                if (hashes.TryGetValue(hash, out existing) &&
-                    ReferenceEquals(existing, prefab))
-                    hashes.Remove(hash);
-            }
+                if (scene && prefab)
+                    WisplightItems.Remove(SceneHashes, scene,
+                        scene.m_prefabs, prefab);
             if (root) UnityEngine.Object.Destroy(root);
             if (ReferenceEquals(Instance, this)) Instance = null;
         }

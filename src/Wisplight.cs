@@ -294,9 +294,10 @@ namespace MistlandsControl
         }
 
         /// <summary>
-        /// Takes the prefab out of a list and out of the name-hash lookup where it holds its hash.
+        /// Takes the prefab out of a list and out of the name-hash lookup where it holds its hash;
+        /// the Wisp Tower's Dispose uses it too.
         /// </summary>
-        private static void Remove(FieldInfo hashes, object owner,
+        internal static void Remove(FieldInfo hashes, object owner,
             List<GameObject> list, GameObject prefab)
         {
             list.Remove(prefab);
