@@ -167,7 +167,7 @@ namespace MistlandsControl
                     "without deleting them. Server-synced and locked in " +
                     "multiplayer.", 90));
             TowerRecipe = file.Bind("4 - De-Misting Items", "Wisp Tower Recipe",
-                "Wisp[5],Eitr[10],BlackMarble[30]",
+                WispTowerPieces.DefaultRecipe,
                 Describe(
                     "Wisp Tower materials using exact prefab names: " +
                     "Item1[amount],Item2[amount]. Positive whole amounts; " +
@@ -201,15 +201,15 @@ namespace MistlandsControl
                     "native radius, and retains saved item identities. " +
                     "Server-synced and locked in multiplayer.", 100));
             Title2 = file.Bind("5 - Wisplight", "Level 2 Title",
-                "Energized Wisplight",
+                Settings.DefaultTitle2,
                 Describe("Title of dbmc_wisp2. Server-synced and locked in " +
                     "multiplayer.", 90));
             Description2 = file.Bind("5 - Wisplight", "Level 2 Description",
-                "An energized wisplight that pushes the mist back twice as far.",
+                Settings.DefaultDescription2,
                 Describe("Description of dbmc_wisp2. Server-synced and " +
                     "locked in multiplayer.", 80));
             Upgrade2 = file.Bind("5 - Wisplight", "Level 2 Recipe",
-                "Demister[1],Wisp[1],Silver[2]",
+                UpgradeRecipe.Level2Default,
                 Describe("Materials for crafting dbmc_wisp2. A regular " +
                     "Wisplight (Demister) is always required; one is added " +
                     "if omitted. Exact prefab names using Item1[amount]," +
@@ -217,15 +217,15 @@ namespace MistlandsControl
                     "are not allowed. Server-synced and locked in " +
                     "multiplayer.", 70));
             Title3 = file.Bind("5 - Wisplight", "Level 3 Title",
-                "Ancient Wisplight",
+                Settings.DefaultTitle3,
                 Describe("Title of dbmc_wisp3. Server-synced and locked in " +
                     "multiplayer.", 60));
             Description3 = file.Bind("5 - Wisplight", "Level 3 Description",
-                "An ancient wisplight that pushes the mist back three times as far.",
+                Settings.DefaultDescription3,
                 Describe("Description of dbmc_wisp3. Server-synced and " +
                     "locked in multiplayer.", 50));
             Upgrade3 = file.Bind("5 - Wisplight", "Level 3 Recipe",
-                "dbmc_wisp2[1],Wisp[2],Silver[4]",
+                UpgradeRecipe.Level3Default,
                 Describe("Materials for crafting dbmc_wisp3. dbmc_wisp2 is "
                     + "always required; one is added if omitted. Uses "
                     + "Item1[amount],Item2[amount]. Independent of the level "
@@ -243,15 +243,13 @@ namespace MistlandsControl
                 Plugin.Warn("Invalid settings; using safe section defaults: " +
                     e.Message);
                 Local = new Settings(Enabled.Value, Marble.Value,
-                    Farming.Value, false, "Demister[1],Wisp[1],Silver[2]",
-                    "dbmc_wisp2[1],Wisp[2],Silver[4]",
-                    "Energized Wisplight",
-                    "An energized wisplight that pushes the mist back twice " +
-                    "as far.", "Ancient Wisplight",
-                    "An ancient wisplight that pushes the mist back three " +
-                    "times as far.", false, MarbleSection.Value,
+                    Farming.Value, false, UpgradeRecipe.Level2Default,
+                    UpgradeRecipe.Level3Default,
+                    Settings.DefaultTitle2,
+                    Settings.DefaultDescription2, Settings.DefaultTitle3,
+                    Settings.DefaultDescription3, false, MarbleSection.Value,
                     FarmingSection.Value, DemistingSection.Value, 1f,
-                    "Wisp[5],Eitr[10],BlackMarble[30]", 5f, 1f);
+                    WispTowerPieces.DefaultRecipe, 5f, 1f);
                 // The defaults are written back into the entries so that the file saved next
                 // matches Local.
                 ApplyValues(Local);

@@ -677,16 +677,16 @@ internal sealed class Settings
     internal const string DefaultDescription3 = "An ancient wisplight that pushes the mist back three times as far.";
     internal static readonly Settings Defaults = new(
         true, true, true, true,
-        "Demister[1],Wisp[1],Silver[2]", "dbmc_wisp2[1],Wisp[2],Silver[4]",
+        UpgradeRecipe.Level2Default, UpgradeRecipe.Level3Default,
         DefaultTitle2, DefaultDescription2, DefaultTitle3, DefaultDescription3, true,
-        true, true, true, 1f, "Wisp[5],Eitr[10],BlackMarble[30]", 5f, 1f);
+        true, true, true, 1f, WispTowerPieces.DefaultRecipe, 5f, 1f);
 
     internal Settings(bool enabled, bool marbleDrops, bool farming = true, bool wisplight = true,
-        string upgrade2 = "Demister[1],Wisp[1],Silver[2]", string upgrade3 = "dbmc_wisp2[1],Wisp[2],Silver[4]",
+        string upgrade2 = UpgradeRecipe.Level2Default, string upgrade3 = UpgradeRecipe.Level3Default,
         string title2 = DefaultTitle2, string description2 = DefaultDescription2,
         string title3 = DefaultTitle3, string description3 = DefaultDescription3, bool wispTower = true,
         bool marbleSection = true, bool farmingSection = true, bool demistingSection = true,
-        float marbleYield = 1f, string towerRecipe = "Wisp[5],Eitr[10],BlackMarble[30]",
+        float marbleYield = 1f, string towerRecipe = WispTowerPieces.DefaultRecipe,
         float towerMultiplier = 5f, float lightIntensity = 1f)
     {
         // The recipes are checked according to whether the feature that uses them is on.
