@@ -270,7 +270,7 @@ public sealed class Plugin : BaseUnityPlugin
             // 15 bytes is a quick lower bound for the protocol int plus the first bools; 32768
             // caps the packet size before any strings are read.
             if (data == null || data.Size() < 15 || data.Size() > 32768 || data.ReadInt() != Protocol)
-                throw new System.FormatException("Invalid settings packet or protocol.");
+                throw new FormatException("Invalid settings packet or protocol.");
             // The Settings constructor checks the ranges and recipes, so out-of-range server
             // values throw and go through FailClient.
             Settings received = new(data.ReadBool(), data.ReadBool(), data.ReadBool(), data.ReadBool(),
@@ -280,7 +280,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Trailing bytes mean the sender used a different layout even though the protocol
             // number matched.
             if (data.GetPos() != data.Size())
-                throw new System.FormatException("Unexpected data in settings packet.");
+                throw new FormatException("Unexpected data in settings packet.");
             settings.Receive(received);
             LogSettings();
         }
@@ -697,21 +697,21 @@ internal sealed class Settings
         ValidateText(description2, 2048, false);
         ValidateText(description3, 2048, false);
         if (float.IsNaN(marbleYield) || float.IsInfinity(marbleYield) || marbleYield < 1f || marbleYield > 10f)
-            throw new System.FormatException("Black Marble Yield must be between 1 and 10.");
+            throw new FormatException("Black Marble Yield must be between 1 and 10.");
         if (float.IsNaN(towerMultiplier) || float.IsInfinity(towerMultiplier) || towerMultiplier < 1f || towerMultiplier > 10f)
-            throw new System.FormatException("Demist Multiplier must be between 1 and 10.");
+            throw new FormatException("Demist Multiplier must be between 1 and 10.");
         UpgradeRecipe.Validate(towerRecipe, enabled && demistingSection && wispTower);
         if (float.IsNaN(lightIntensity) || float.IsInfinity(lightIntensity) || lightIntensity < 0f || lightIntensity > 3f)
-            throw new System.FormatException("Light Intensity must be between 0 and 3.");
+            throw new FormatException("Light Intensity must be between 0 and 3.");
         Enabled = enabled;
-        this.MarbleDrops = marbleDrops;
+        MarbleDrops = marbleDrops;
         Farming = farming;
         Wisplight = wisplight;
         WispTower = wispTower;
         MarbleSection = marbleSection;
         FarmingSection = farmingSection;
         DemistingSection = demistingSection;
-        this.MarbleYield = marbleYield;
+        MarbleYield = marbleYield;
         TowerRecipe = towerRecipe;
         TowerMultiplier = towerMultiplier;
         LightIntensity = lightIntensity;
@@ -740,6 +740,6 @@ internal sealed class Settings
     private static void ValidateText(string text, int max, bool title)
     {
         if (text == null || text.Length > max || (title && string.IsNullOrWhiteSpace(text)))
-            throw new System.FormatException("Wisplight titles must be nonempty and at most 128 characters; descriptions at most 2048 characters.");
+            throw new FormatException("Wisplight titles must be nonempty and at most 128 characters; descriptions at most 2048 characters.");
     }
 }
