@@ -325,9 +325,8 @@ namespace MistlandsControl
         /// </summary>
         internal void Apply()
         {
-            float value = WispTowerPieces.Enabled ?
-                LiveConfig.Instance.Current.LightIntensity : 1f;
-            Set(value);
+            Set(WispTowerPieces.Enabled ?
+                LiveConfig.Instance.Current.LightIntensity : 1f);
         }
 
         private void Set(float multiplier)
