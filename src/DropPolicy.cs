@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace MistlandsControl;
 
 /// <summary>
@@ -17,9 +20,9 @@ internal static class DropPolicy
     /// Keys are the game's stable hash of each name, which stays the same across sessions and
     /// machines; Add throws if two target names share a hash.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<int, string> TargetIds()
+    private static Dictionary<int, string> TargetIds()
     {
-        var result = new System.Collections.Generic.Dictionary<int, string>();
+        var result = new Dictionary<int, string>();
         foreach (string name in Targets)
             result.Add(StringExtensionMethods.GetStableHashCode(name), name);
         return result;
@@ -28,9 +31,9 @@ internal static class DropPolicy
     /// <summary>
     /// Ore, creep and skull rocks are never treated as targets.
     /// </summary>
-    private static System.Collections.Generic.HashSet<int> ExcludedIds()
+    private static HashSet<int> ExcludedIds()
     {
-        var result = new System.Collections.Generic.HashSet<int>();
+        var result = new HashSet<int>();
         foreach (string name in new[]
         {
             "cliff_mistlands1_creep", "cliff_mistlands1_creep_frac", "ancient_skull", "giant_skull_frac",
@@ -42,8 +45,8 @@ internal static class DropPolicy
         return result;
     }
 
-    private static readonly System.Collections.Generic.Dictionary<int, string> TargetHashes = TargetIds();
-    private static readonly System.Collections.Generic.HashSet<int> ExcludedHashes = ExcludedIds();
+    private static readonly Dictionary<int, string> TargetHashes = TargetIds();
+    private static readonly HashSet<int> ExcludedHashes = ExcludedIds();
 
     internal static string NameForHash(int hash) =>
         TargetHashes.TryGetValue(hash, out string name) ? name : null;
@@ -56,7 +59,7 @@ internal static class DropPolicy
     /// </summary>
     internal static string Normalize(string name)
     {
-        while (name != null && name.EndsWith("(Clone)", System.StringComparison.Ordinal))
+        while (name != null && name.EndsWith("(Clone)", StringComparison.Ordinal))
             name = name.Substring(0, name.Length - "(Clone)".Length);
         return name;
     }
