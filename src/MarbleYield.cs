@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using UnityEngine;
 
 namespace MistlandsControl
 {
@@ -11,7 +12,7 @@ namespace MistlandsControl
     internal static class MarbleYield
     {
         private static ZNetScene scene;
-        private static UnityEngine.GameObject marble;
+        private static GameObject marble;
 
         /// <summary>
         /// Returns 1 when yield is switched off, disabled, or a client is still waiting for host
@@ -36,7 +37,7 @@ namespace MistlandsControl
         /// refreshed when ZNetScene.instance changes, so a prefab from an unloaded scene is not
         /// kept.
         /// </summary>
-        private static bool IsMarble(UnityEngine.GameObject item)
+        private static bool IsMarble(GameObject item)
         {
             if (!item)
             {
@@ -85,8 +86,8 @@ namespace MistlandsControl
         /// more than once. Player-placed pieces are skipped. A new list is returned, and the one
         /// given is never changed.
         /// </summary>
-        internal static List<UnityEngine.GameObject> ScaleRoll(
-            List<UnityEngine.GameObject> drops, UnityEngine.Component source)
+        internal static List<GameObject> ScaleRoll(
+            List<GameObject> drops, Component source)
         {
             float multiplier = Multiplier;
             if (multiplier == 1f || drops == null || drops.Count == 0 ||
@@ -107,7 +108,7 @@ namespace MistlandsControl
             // natural counts one entry per marble item. The last match is kept as the object that
             // gets copied.
             int natural = 0;
-            UnityEngine.GameObject item = null;
+            GameObject item = null;
             for (int index = 0; index < drops.Count; index++)
             {
                 if (IsMarble(drops[index]))
@@ -125,7 +126,7 @@ namespace MistlandsControl
             {
                 return drops;
             }
-            List<UnityEngine.GameObject> result = new List<UnityEngine.GameObject>(
+            List<GameObject> result = new List<GameObject>(
                 drops.Count - natural + scaled);
             bool added = false;
             for (int index = 0; index < drops.Count; index++)
@@ -154,7 +155,7 @@ namespace MistlandsControl
         /// is destroyed. Only the owner scales.
         /// </summary>
         internal static int ScalePiece(Piece source,
-            UnityEngine.GameObject item, int amount)
+            GameObject item, int amount)
         {
             float multiplier = Multiplier;
             if (multiplier == 1f || amount <= 0 || !source ||
