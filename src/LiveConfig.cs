@@ -491,10 +491,9 @@ namespace MistlandsControl
                 return;
             }
             Settings before = Local;
-            Settings parsedLocal;
             try
             {
-                parsedLocal = Capture();
+                Local = Capture();
             }
             catch (FormatException e)
             {
@@ -504,7 +503,6 @@ namespace MistlandsControl
                 Overlay();
                 return;
             }
-            Local = parsedLocal;
             Overlay();
             // Listeners hear only about real changes in value, not about every edit event.
             if (!Client && !Local.Same(before) && AuthorityChanged != null)
